@@ -8,6 +8,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
+using CodexShellBridge;
 
 internal static class CodexShellLauncher
 {
@@ -40,7 +41,7 @@ internal static class CodexShellLauncher
         return engine;
     }
 
-    private static string Quote(string value)
+    internal static string Quote(string value)
     {
         StringBuilder result = new StringBuilder("\"");
         int backslashes = 0;
