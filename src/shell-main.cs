@@ -18,7 +18,7 @@ using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
-namespace CodexShellLauncher
+namespace CodexShellBridge
 {
     // This bridge runs beside the Codex engine process. It rejects every operation it
     // does not recognize and never claims a result until the engine responds.
