@@ -32,19 +32,19 @@ void *CreateJobObject(void *security, const void *name)
 
 int SetInformationJobObject(void *job, int kind, void *value, unsigned length)
 {
-    return job != NULL && *find_job(job) != NULL;
+    return *find_job(job) != NULL;
 }
 
 int AssignProcessToJobObject(void *job, void *process)
 {
-    return job != NULL && *find_job(job) != NULL;
+    return *find_job(job) != NULL;
 }
 
 int CloseHandle(void *handle)
 {
     struct job **link = find_job(handle);
     struct job *job = *link;
-    if (handle == NULL || job == NULL) return 0;
+    if (job == NULL) return 0;
     *link = job->next;
     free(job);
     return 1;

@@ -9,7 +9,6 @@ using Xunit;
 // Each test starts the built native launcher, as the desktop app does, from stubs/ as working directory.
 public class LauncherTests
 {
-    private const string Failed = "AI_TOKEN_CODEX_SHELL_ADAPTER_FAILED";
     private static readonly string Build = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ".."));
     private static readonly string Launcher = Path.Combine(Build, "CodexShellLauncher");
 
@@ -76,7 +75,7 @@ public class LauncherTests
         string launcher = BoundLauncher("touch \"$(dirname \"$0\")/started\"\n", new string('0', 64));
         var result = Run(launcher, "--version", "");
         Assert.Equal(78, result.status);
-        Assert.Equal(Failed + "\n", result.error);
+        Assert.Equal("AI_TOKEN_CODEX_SHELL_ADAPTER_FAILED\n", result.error);
         Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(launcher), "started")));
     }
 

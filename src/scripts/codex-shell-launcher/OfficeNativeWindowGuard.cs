@@ -35,7 +35,6 @@ internal static class OfficeNativeWindowGuard
             Console.WriteLine("{\"phase\":\"ready\"}");
             watch.Start();
             Application.Run();
-            tray.Visible = false;
         }
     }
 
