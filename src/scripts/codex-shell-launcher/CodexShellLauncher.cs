@@ -7,7 +7,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Web.Script.Serialization;
 using CodexShellBridge;
 
 internal static class CodexShellLauncher
@@ -58,8 +57,7 @@ internal static class CodexShellLauncher
     private static string CompatiblePath(string original, string shellDirectory)
     {
         List<string> entries = new List<string> { shellDirectory };
-        string[] raw = (original ?? "").Split(';');
-        foreach (string item in raw)
+        foreach (string item in (original ?? "").Split(';'))
         {
             string trimmed = item.Trim().Trim('"');
             if (trimmed.Length == 0 || File.Exists(Path.Combine(trimmed, "pwsh.exe")) || string.Equals(trimmed, shellDirectory, StringComparison.OrdinalIgnoreCase)) continue;
@@ -87,7 +85,7 @@ internal static class CodexShellLauncher
             string shell = Path.Combine(system, "WindowsPowerShell", "v1.0", "powershell.exe");
             if (!File.Exists(shell)) return Fail();
             bool probe = args.Length == 1 && args[0] == ProbeArgument;
-            string executable = probe ? shell : BoundEngine((Process.GetCurrentProcess().MainModule.FileName));
+            string executable = probe ? shell : BoundEngine(Process.GetCurrentProcess().MainModule.FileName);
             if (probe) args = new[] { "-NoLogo", "-NoProfile", "-NonInteractive", "-Command", "[Console]::Out.Write('AI_TOKEN_CODEX_SHELL_OK:'+$PSVersionTable.PSVersion.Major)" };
             job = CreateJobObject(IntPtr.Zero, null);
             if (job == IntPtr.Zero) return Fail();
@@ -111,7 +109,7 @@ internal static class CodexShellLauncher
             if (!AssignProcessToJobObject(job, engine.Handle)) { engine.Kill(); engine.WaitForExit(); return Fail(); }
             CodexUserInputBridge userInput = !probe && CodexUserInputBridge.Enabled(args) ? new CodexUserInputBridge(engine) : null;
             Task standardOutput = userInput != null ? userInput.PumpOutput() : engine.StandardOutput.BaseStream.CopyToAsync(Console.OpenStandardOutput());
-            Task forwardOutput = engine.StandardError.BaseStream.CopyToAsync(Console.OpenStandardError());
+            Task standardError = engine.StandardError.BaseStream.CopyToAsync(Console.OpenStandardError());
             if (userInput != null) userInput.PumpInput();
             else Task.Run(async delegate()
             {
@@ -134,7 +132,7 @@ internal static class CodexShellLauncher
             int status = engine.ExitCode;
             if (userInput != null) userInput.Dispose();
             CloseHandle(job); job = IntPtr.Zero;
-            if (!Task.WaitAll(new Task[] { standardOutput, forwardOutput }, 2000)) return Fail();
+            if (!Task.WaitAll(new Task[] { standardOutput, standardError }, 2000)) return Fail();
             return status;
         }
         catch { return Fail(); }
@@ -144,6 +142,6 @@ internal static class CodexShellLauncher
     private static int Fail() { Console.Error.WriteLine("AI_TOKEN_CODEX_SHELL_ADAPTER_FAILED"); return 78; }
 
     [StructLayout(LayoutKind.Sequential)] private struct BasicLimits { public long processTime, jobTime; public uint flags; public UIntPtr min, max; public uint active; public UIntPtr affinity; public uint priority, scheduling; }
-    [StructLayout(LayoutKind.Sequential)] private struct IoCounters { public ulong a, b, c, d, e, f; }
+    [StructLayout(LayoutKind.Sequential)] private struct IoCounters { public ulong readOperations, writeOperations, otherOperations, readBytes, writeBytes, otherBytes; }
     [StructLayout(LayoutKind.Sequential)] private struct Limits { public BasicLimits basic; public IoCounters io; public UIntPtr processMemory, jobMemory, peakProcess, peakJob; }
 }
