@@ -1,13 +1,9 @@
-using Microsoft.Win32;
 using System;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
-using System.Linq;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Resources;
-using System.Runtime.InteropServices;
 using System.Security.AccessControl;
 using System.Security.Cryptography;
 using System.Security.Principal;
@@ -16,7 +12,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
-using System.Windows.Forms;
 
 namespace CodexShellBridge
 {
@@ -408,7 +403,7 @@ namespace CodexShellBridge
                 }
                 catch (Exception caught)
                 {
-                    result = new { error = Code(caught), stage = (caught as BridgeFailure) == null ? null : ((BridgeFailure)caught).Stage, kind = caught.GetType().Name };
+                    result = new { error = Code(caught), stage = (caught as BridgeFailure)?.Stage, kind = caught.GetType().Name };
                 }
                 finally { submissions.Release(); }
                 await responder.WriteLineAsync(Json().Serialize(result));
@@ -474,12 +469,11 @@ namespace CodexShellBridge
                 throw new BridgeFailure("office_user_input_unavailable");
             if (!await officeWorker.WaitAsync(0))
                 return new { available = true, ready = false, status = "connecting", hostKey, childPid = engine.Id };
-            WorkerState ready;
             try
             {
                 if (officeWorkerThread != null && officeWorkerVersion == version)
                 {
-                    ready = await OfficeWorkerState();
+                    WorkerState ready = await OfficeWorkerState();
                     if (ready.Ready || ready.Status == "connecting")
                         return new { available = true, ready = ready.Ready, status = ready.Status, hostKey, childPid = engine.Id };
                 }
@@ -520,11 +514,9 @@ namespace CodexShellBridge
 
         private async Task ReleaseOfficeWorker()
         {
-            String released = officeWorkerThread;
             try
             {
-                var unsubscribe = new { threadId = released };
-                await Rpc("thread/unsubscribe", unsubscribe);
+                await Rpc("thread/unsubscribe", new { threadId = officeWorkerThread });
             }
             catch (BridgeFailure caught) { if (caught.Code != "office_user_input_rejected") throw; }
             officeWorkerThread = null;
@@ -580,7 +572,7 @@ namespace CodexShellBridge
                 throw new BridgeFailure("office_user_input_rejected");
 
             String key = threadId + ":" + requestId;
-            String canonical = Hash(Json().Serialize((object)input));
+            String canonical = Hash(Json().Serialize(input));
             String previous;
             if (intents.TryGetValue(key, out previous))
             {
